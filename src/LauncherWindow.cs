@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -112,17 +113,35 @@ namespace CalnoTra.Launcher
             Content = root;
         }
 
+        [DllImport("user32.dll")]
+        private static extern IntPtr MonitorFromWindow(IntPtr window, int flags);
+        [DllImport("user32.dll")]
+        private static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo info);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MonitorInfo
+        {
+            internal int Size;
+            internal int MonitorLeft, MonitorTop, MonitorRight, MonitorBottom;
+            internal int WorkLeft, WorkTop, WorkRight, WorkBottom;
+            internal int Flags;
+        }
+
         private void Fit(object sender, EventArgs e)
         {
-            // The work area comes in device-independent units; WindowFit wants device pixels and
-            // the screen's scale, e.g. 1536 × 832 units at 1.25 are 1920 × 1040 pixels.
-            double scale = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).CompositionTarget.TransformToDevice.M11;
-            Rect area = SystemParameters.WorkArea;
-            WindowSize size = WindowFit.ForWorkArea(area.Width * scale, area.Height * scale, scale);
+            // Flag 2 takes the screen nearest the window. Its work area comes in device pixels,
+            // which WindowFit turns into units: 1920 × 1040 pixels at 1.25 are 1536 × 832.
+            IntPtr handle = new WindowInteropHelper(this).Handle;
+            MonitorInfo screen = new MonitorInfo { Size = Marshal.SizeOf(typeof(MonitorInfo)) };
+            GetMonitorInfo(MonitorFromWindow(handle, 2), ref screen);
+            double scale = HwndSource.FromHwnd(handle).CompositionTarget.TransformToDevice.M11;
+            double width = screen.WorkRight - screen.WorkLeft;
+            double height = screen.WorkBottom - screen.WorkTop;
+            WindowSize size = WindowFit.ForWorkArea(width, height, scale);
             Width = size.Width;
             Height = size.Height;
-            Left = area.Left + (area.Width - size.Width) / 2;
-            Top = area.Top + (area.Height - size.Height) / 2;
+            Left = screen.WorkLeft / scale + (width / scale - size.Width) / 2;
+            Top = screen.WorkTop / scale + (height / scale - size.Height) / 2;
         }
 
         private async void Start(object sender, RoutedEventArgs e)
