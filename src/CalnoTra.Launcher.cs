@@ -99,7 +99,7 @@ namespace CalnoTra.Launcher {
       // entry's uncompressed length, with no content check.
       var root = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       using (var archive = new System.IO.Compression.ZipArchive(input, System.IO.Compression.ZipArchiveMode.Read, true))
-        foreach (var entry in archive.Entries) if (!entry.FullName.EndsWith("/", StringComparison.Ordinal)) {
+        foreach (var entry in archive.Entries) if (!entry.FullName.EndsWith("/", StringComparison.Ordinal) && !entry.FullName.EndsWith("\\", StringComparison.Ordinal)) {
           var file = new FileInfo(Destination(root, entry.FullName));
           if (!file.Exists || file.Length != entry.Length) return false;
         }

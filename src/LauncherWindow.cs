@@ -329,7 +329,7 @@ namespace CalnoTra.Launcher
             progress.Visibility = Visibility.Visible;
             progress.Value = value;
             int percent = (int)(value * 100);
-            // MB of 1048576 bytes: half of the 158318730-byte runtime shows as 75 of 151 MB.
+            // MB of 1048576 bytes: half of the 158318730-byte runtime shows as 75 of 150 MB.
             if (stage == "download") ShowStatus("downloading", percent, (long)(value * RuntimeInfo.Spec.Bytes) / 1048576, RuntimeInfo.Spec.Bytes / 1048576);
             else ShowStatus("preparing", percent);
         }

@@ -123,6 +123,23 @@ namespace CalnoTra.Launcher.Tests
         }
 
         [Fact]
+        public void AFolderEntryWrittenWithABackslashDoesNotMakeTheInstallIncomplete()
+        {
+            using (MemoryStream zip = new MemoryStream())
+            {
+                using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+                {
+                    archive.CreateEntry("locales\\");
+                    using (Stream output = archive.CreateEntry("locales/en-US.pak").Open()) output.WriteByte(7);
+                }
+                zip.Position = 0;
+                ClientArchive.Extract(zip, Parent, CancellationToken.None, null);
+                zip.Position = 0;
+                Assert.True(ClientArchive.IsComplete(zip, Parent));
+            }
+        }
+
+        [Fact]
         public void ANewVersionTakesThePreviousRuntimeWithoutDownloading()
         {
             string previous = Prepare("1.2.0-test");
