@@ -37,7 +37,7 @@ namespace CalnoTra.Launcher
 					// Sibling folder names start with a version before any dash; folders that do
 					// not parse, or that hold a newer version, are skipped.
 					if (!Version.TryParse(Path.GetFileName(host).Split('-')[0], out running) ||
-						!Version.TryParse("1.2.0-29b9c20b0e2fe160".Split('-')[0], out current) ||
+						!Version.TryParse(ClientVersion.Id.Split('-')[0], out current) ||
 						running > current)
 					{
 						continue;
@@ -68,7 +68,7 @@ namespace CalnoTra.Launcher
 				app[file] = Bytes("App." + file);
 			}
 			app["icon.ico"] = Bytes("Icon.ico");
-			return new ClientPackage { Id = "1.2.0-29b9c20b0e2fe160", Runtime = RuntimeInfo.Spec, App = app };
+			return new ClientPackage { Id = ClientVersion.Id, Runtime = RuntimeInfo.Spec, App = app };
 		}
 		static byte[] Bytes(string resource)
 		{
