@@ -124,7 +124,7 @@ namespace CalnoTra.Launcher
             {
                 // Any other argument form exits with code 1 without touching any file.
                 if (args.Length != 2 || args[0] != "--apply-update") return 1;
-                plan = UpdatePlan.Read(args[1], "<RSAKeyValue><Modulus>qutCz0701OxgfPV7zVEJ4Y3hgqiIA0PiVSjDWjo5/7f6+iL0EHKE+IWU/A0nKiG3w+49RfZfl1MSJhDWFvn8JWsQWePSDS/qjt/z4s5egPBCIYoPFzu79oglSJg1rhntOef/wgxn0rQJuh/AJaaSoKYX3d/PZ9C1MGBt5WDRoKOwLwmUvF8eleDWnK0CH2zFnyDXEXfa2fw9O+0Jz1QjMxRlJhHEq6hP0oq3MHm7xKGUAVYCfapx3PlsST1/CWtxIJEN6kVkMbOtrz5kzZ2s78DiARg7B517ueZnpJNkuPibaQH9jPz1tnD572PmPq4gVGPPLm9Lm3NspTZSADc2LhQfuns8dhWzOa+xe6Ix0ySzSpVCLP7UKRF05Ey8KIpWIcXXuQQmgQVe3By8DiQ3dZw++HU90bQhBBbuJ1lzyOw97GcoWs91EwU9Gb2UZ1/WoNCRV36+q0QKOS3Y+C4CaTI5SRF0ItoEcKjhSVrSnvzQzCLr31RMtZNJUnyuRmCz</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", UpdatePlan.CacheDirectory);
+                plan = UpdatePlan.Read(args[1], UpdateTrust.PublicKeyXml, UpdatePlan.CacheDirectory);
                 Apply(plan, TimeSpan.FromSeconds(30), LauncherInstance.Name, null);
                 return 0;
             }
