@@ -41,7 +41,7 @@ namespace CalnoTra.Launcher {
         // caught and still propagates.
         if (NewsItem.Parse(payload, "en") != null) return payload;
       } catch (HttpRequestException) {} catch (InvalidDataException) {} catch (IOException) {}
-      return await GetAsync("https://portal.example/portal/updates.json", 8388608, cancellation).ConfigureAwait(false);
+      return await GetAsync("https://portal.example/portal/updates.json", NewsItem.MaxFeedLength, cancellation).ConfigureAwait(false);
     }
     internal static Task<string> LoadRealmsAsync(CancellationToken cancellation) {
       return GetAsync("https://portal.example/api/realms", 65536, cancellation);
