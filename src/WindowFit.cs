@@ -20,11 +20,11 @@ namespace CalnoTra.Launcher {
             // Takes the smaller of the width that fits across and the width implied by the height
             // that fits. In the example: min(1180, 1500, 796 × 1586 / 940 ≈ 1343) = 1180, so the
             // height is 1180 × 940 / 1586 ≈ 699.4.
-            double fitHeight = System.Math.Min(1180, System.Math.Min(width - 2 * margin,
+            double fitWidth = System.Math.Min(1180, System.Math.Min(width - 2 * margin,
                 (height - 2 * margin) * 1586 / 940));
             return new WindowSize {
-                Width = fitHeight,
-                Height = fitHeight * 940 / 1586
+                Width = fitWidth,
+                Height = fitWidth * 940 / 1586
             };
         }
     }
