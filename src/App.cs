@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Media.Imaging;
 

@@ -1,15 +1,3 @@
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
-using System.Windows.Interop;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
-using WpfPath = System.Windows.Shapes.Path;
-
 namespace CalnoTra.Launcher
 {
     /// <summary>
