@@ -136,9 +136,7 @@ namespace CalnoTra.Launcher
             }
             finally
             {
-                try { if (File.Exists(temporary)) File.Delete(temporary); }
-                catch (IOException) { }
-                catch (UnauthorizedAccessException) { }
+                UpdateApply.DeleteOwned(temporary);
             }
         }
 

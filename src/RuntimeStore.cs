@@ -63,7 +63,6 @@ namespace CalnoTra.Launcher
 
         internal static bool InUse(string directory)
         {
-            string folder = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar);
             bool used = false;
             foreach (Process process in Process.GetProcessesByName("CalnoTra Game"))
             {
@@ -71,8 +70,7 @@ namespace CalnoTra.Launcher
                 {
                     try
                     {
-                        used |= string.Equals(Path.GetDirectoryName(process.MainModule.FileName), folder,
-                            StringComparison.OrdinalIgnoreCase);
+                        used |= UpdatePlan.SameDirectory(Path.GetDirectoryName(process.MainModule.FileName), directory);
                     }
                     catch (InvalidOperationException) { }
                     catch (System.ComponentModel.Win32Exception) { }
